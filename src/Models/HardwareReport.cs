@@ -77,8 +77,5 @@ public sealed class HardwareReport
 
     public HardwareSection Battery { get; set; } = HardwareSection.Unavailable("배터리", "정보 없음");
 
-    /// <summary>
-    /// Its title "Windows" matches no icon key below, so this section gets the default icon.
-    /// </summary>
     public HardwareSection OperatingSystem { get; set; } = HardwareSection.Unavailable("Windows", "정보 없음");
 }

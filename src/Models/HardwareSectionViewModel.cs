@@ -37,7 +37,7 @@ public sealed class HardwareSectionViewModel : INotifyPropertyChanged
         "저장장치" => "Assets/RetroIcons/internet-storage.png",
         "그래픽카드" => "Assets/RetroIcons/internet-gpu.png",
         "배터리" => "Assets/RetroIcons/internet-battery.png",
-        "윈도우" => "Assets/RetroIcons/internet-windows.png",
+        "Windows" => "Assets/RetroIcons/internet-windows.png",
         _ => "Assets/RetroIcons/internet-computer.png"
     };
 

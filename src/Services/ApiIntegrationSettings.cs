@@ -13,7 +13,7 @@ public sealed class ApiIntegrationSettings
     private const string AppDataFolderName = "CyneVio";
     private const string BuiltInEndpoint = "https://shop.example/api/spec-check/valuation";
     private const string BuiltInHomepageUrl = "https://shop.example/buyback";
-    private const string BuiltInApiKey = "YOUR_API_KEY";
+    private const string BuiltInApiKey = EmbeddedApiKey.Value;
 
     public string Endpoint { get; private set; } = BuiltInEndpoint;
 

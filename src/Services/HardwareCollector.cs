@@ -115,12 +115,12 @@ namespace Fensara.SpecChecker.Services
 
             // The four-digit codes are matched exactly, after trimming and upper-casing; names are
             // matched as substrings.
-            if (upper.Contains("SAMSUNG") || upper == "80AD")
+            if (upper.Contains("SAMSUNG") || upper == "80CE")
             {
                 return "삼성";
             }
 
-            if (upper.Contains("HYNIX") || upper == "AD00")
+            if (upper.Contains("HYNIX") || upper == "AD00" || upper == "80AD")
             {
                 return "SK하이닉스";
             }
@@ -160,19 +160,33 @@ namespace Fensara.SpecChecker.Services
             // otherwise claim many strings, including any containing "SATA" or "IDE".
             string value = (model + " " + interfaceType + " " + busType + " " + pnpDeviceId).ToUpperInvariant();
 
-            // busType is compared as raw text from MSFT_PhysicalDisk; an empty value falls through
-            // to the text checks.
-            if (busType == "17" || value.Contains("NVME") || value.Contains("NVM EXPRESS"))
+            // busType is compared as raw text from MSFT_PhysicalDisk and wins over the text, so a
+            // USB stick named "DataTraveler" is not taken for SATA; an empty or unknown value falls
+            // through to the text checks.
+            string byBusType = busType switch
+            {
+                "17" => "NVMe 연결",
+                "11" => "SATA 연결",
+                "7" => "USB 연결",
+                _ => "",
+            };
+
+            if (!string.IsNullOrEmpty(byBusType))
+            {
+                return byBusType;
+            }
+
+            if (value.Contains("NVME") || value.Contains("NVM EXPRESS"))
             {
                 return "NVMe 연결";
             }
 
-            if (busType == "11" || value.Contains("SATA") || value.Contains("IDE") || value.Contains("ATA"))
+            if (value.Contains("SATA") || value.Contains("IDE") || value.Contains("ATA"))
             {
                 return "SATA 연결";
             }
 
-            if (busType == "7" || value.Contains("USB"))
+            if (value.Contains("USB"))
             {
                 return "USB 연결";
             }
