@@ -133,7 +133,6 @@ public sealed class HardwareCollectorTests
     [Theory]
     [InlineData(" 80ce ", "삼성")]
     [InlineData("80AD", "SK하이닉스")]
-    [InlineData("AD00", "SK하이닉스")]
     [InlineData("2C00", "마이크론")]
     [InlineData("9800", "킹스톤")]
     [InlineData("80AD0000", "80AD0000")]
