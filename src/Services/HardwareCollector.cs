@@ -107,7 +107,7 @@ namespace Fensara.SpecChecker.Services
         {
             if (string.IsNullOrWhiteSpace(manufacturer))
             {
-                return "제조사 미확인";
+                return "미확인";
             }
 
             string value = manufacturer.Trim();

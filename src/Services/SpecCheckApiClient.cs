@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -62,12 +63,22 @@ public sealed class SpecCheckApiClient
         using var response = await httpClient.SendAsync(httpRequest, cancellationToken).ConfigureAwait(false);
         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         // The body is parsed before the status check so a JSON error message from the service can
-        // replace the generic status text.
-        var value = Deserialize<SpecCheckValuationResponse>(body);
+        // replace the generic status text; an error body that is not JSON, such as a gateway's
+        // page, leaves the status text.
+        SpecCheckValuationResponse value;
+        try
+        {
+            value = Deserialize<SpecCheckValuationResponse>(body);
+        }
+        catch (SerializationException) when (!response.IsSuccessStatusCode)
+        {
+            value = new SpecCheckValuationResponse();
+        }
+
         if (!response.IsSuccessStatusCode)
         {
-            // An empty or whitespace body yields a default response, so Error is empty and the
-            // status code and reason phrase are reported instead.
+            // An empty, whitespace or non-JSON body yields a default response, so Error is empty and
+            // the status code and reason phrase are reported instead.
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(value.Error)
                 ? $"API 요청 실패: {(int)response.StatusCode} {response.ReasonPhrase}"
                 : value.Error);
@@ -221,12 +232,12 @@ public static class SpecCheckPayloadBuilder
     private static string NormalizeStorage(IReadOnlyList<string> parts)
     {
         // The model is the first piece that is not a drive kind, a connection label, a status "OK"
-        // or a capacity.
+        // or a capacity; a model that names its capacity, such as "Samsung SSD 870 EVO 500GB", stays.
         var model = parts.FirstOrDefault(part =>
             !Regex.IsMatch(part, "^(SSD|HDD)$", RegexOptions.IgnoreCase) &&
             !part.EndsWith("연결", StringComparison.Ordinal) &&
             !part.Equals("OK", StringComparison.OrdinalIgnoreCase) &&
-            string.IsNullOrWhiteSpace(CompactCapacity(part))) ?? "";
+            !Regex.IsMatch(part, @"^\d+(?:\.\d+)?\s*(GB|TB)$", RegexOptions.IgnoreCase)) ?? "";
         var capacity = parts.Select(CompactCapacity).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? "";
         return NormalizeWhitespace(string.Join(" ", new[] { model, capacity }.Where(BooleanText)));
     }
@@ -285,14 +296,14 @@ public static class SpecCheckPayloadBuilder
     }
 
     /// <summary>
-    /// Maps reported sizes to retail sizes, e.g. 476.9 becomes 500 and 931.5 becomes 1000; values
-    /// under 110 pass through, so 16 stays 16.
+    /// Maps reported sizes to retail sizes, e.g. 476.9 becomes 500, 931.5 becomes 1000 and 1863
+    /// becomes 2000; values under 110 pass through, so 16 stays 16.
     /// </summary>
     private static double ToNominalGigabytes(double actualGb)
     {
-        // Values of 900 GB or more are always reported as 1000GB, even for larger drives listed in
-        // GB.
-        if (actualGb >= 900) return 1000;
+        // Values of 900 GB or more are rounded to whole terabytes of 931.32 GB each, so larger
+        // drives listed in GB keep their size.
+        if (actualGb >= 900) return Math.Round(actualGb / 931.32) * 1000;
         if (actualGb >= 450) return 500;
         if (actualGb >= 220) return 250;
         if (actualGb >= 110) return 120;

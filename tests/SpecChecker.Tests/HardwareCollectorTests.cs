@@ -137,7 +137,7 @@ public sealed class HardwareCollectorTests
     [InlineData("9800", "킹스톤")]
     [InlineData("80AD0000", "80AD0000")]
     [InlineData("Crucial Technology", "마이크론")]
-    [InlineData("", "제조사 미확인")]
+    [InlineData("", "미확인")]
     public void NormalizeMemoryManufacturer_MatchesCodesExactlyAndNamesAsSubstrings(string manufacturer, string expected)
     {
         Assert.Equal(expected, HardwareCollector.NormalizeMemoryManufacturer(manufacturer));

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Fensara.SpecChecker.Models;
 using Fensara.SpecChecker.Services;
@@ -76,6 +77,36 @@ public sealed class ValuationTests
         var empty = await Assert.ThrowsAsync<InvalidOperationException>(
             () => WithServer(client => client.ValueAsync(new HardwareReport())));
         Assert.Equal("전송할 부품 정보가 없습니다. 먼저 사양을 새로고침해 주세요.", empty.Message);
+
+        var gateway = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => new SpecCheckApiClient(new HttpClient(new GatewayErrorHandler()), new ApiIntegrationSettings()).ValueAsync(SampleReport()));
+        Assert.Equal("API 요청 실패: 502 Bad Gateway", gateway.Message);
+    }
+
+    [Fact]
+    public void Build_SendsEachDriveWithItsModelAndRetailSize()
+    {
+        var report = new HardwareReport
+        {
+            Storage = new HardwareSection("저장장치",
+            [
+                new HardwareField("디스크 1", "SSD / WDC WDS200T2B0A / 1863 GB / SATA 연결 / OK"),
+                new HardwareField("디스크 2", "SSD / Samsung SSD 870 EVO 500GB / 465.8 GB / SATA 연결 / OK"),
+            ]),
+        };
+
+        Assert.Equal(
+            ["WDC WDS200T2B0A 2000GB", "Samsung SSD 870 EVO 500GB 500GB"],
+            SpecCheckPayloadBuilder.Build(report).Components.Select(component => component.Name));
+    }
+
+    /// <summary>
+    /// A proxy in front of the service that answers with its own HTML error page.
+    /// </summary>
+    private sealed class GatewayErrorHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadGateway) { Content = new StringContent("<html><body><h1>502 Bad Gateway</h1></body></html>") });
     }
 
     /// <summary>
