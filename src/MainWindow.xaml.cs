@@ -163,11 +163,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
-    public bool ShowApiKeyPanel => IsAlphaBuilder;
+    public bool ShowApiKeyPanel => IsAlphaBuild;
 
-    public string ApiPanelActionText => IsAlphaBuilder ? "배포용 생성" : "키 저장";
+    public string ApiPanelActionText => IsAlphaBuild ? "배포용 생성" : "키 저장";
 
-    private static bool IsAlphaBuilder =>
+    private static bool IsAlphaBuild =>
 #if ALPHA_BUILD
         true;
 #else
