@@ -226,7 +226,7 @@ public static class SpecCheckPayloadBuilder
         speed = Regex.Replace(speed, "\\s+MHz$", "MHz", RegexOptions.IgnoreCase);
         var vendor = parts.FirstOrDefault(part => part.StartsWith("제조사", StringComparison.OrdinalIgnoreCase)) ?? "";
         vendor = NormalizeMemoryBrand(Regex.Replace(vendor, "^제조사", "", RegexOptions.IgnoreCase).Trim());
-        return NormalizeWhitespace(string.Join(" ", new[] { vendor, ddr.ToUpperInvariant(), capacity, speed }.Where(BooleanText)));
+        return NormalizeWhitespace(string.Join(" ", new[] { vendor, ddr.ToUpperInvariant(), capacity, speed }.Where(HasText)));
     }
 
     private static string NormalizeStorage(IReadOnlyList<string> parts)
@@ -239,7 +239,7 @@ public static class SpecCheckPayloadBuilder
             !part.Equals("OK", StringComparison.OrdinalIgnoreCase) &&
             !Regex.IsMatch(part, @"^\d+(?:\.\d+)?\s*(GB|TB)$", RegexOptions.IgnoreCase)) ?? "";
         var capacity = parts.Select(CompactCapacity).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? "";
-        return NormalizeWhitespace(string.Join(" ", new[] { model, capacity }.Where(BooleanText)));
+        return NormalizeWhitespace(string.Join(" ", new[] { model, capacity }.Where(HasText)));
     }
 
     private static bool IsPriceableStorage(HardwareField field)
@@ -264,7 +264,7 @@ public static class SpecCheckPayloadBuilder
     {
         var model = parts.FirstOrDefault() ?? "";
         var vram = parts.Select(CompactCapacity).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? "";
-        return NormalizeWhitespace(string.Join(" ", new[] { model, vram }.Where(BooleanText)));
+        return NormalizeWhitespace(string.Join(" ", new[] { model, vram }.Where(HasText)));
     }
 
     private static string NormalizeMemoryBrand(string value)
@@ -315,5 +315,5 @@ public static class SpecCheckPayloadBuilder
         return Regex.Replace(value.Trim(), @"\s+", " ");
     }
 
-    private static bool BooleanText(string value) => !string.IsNullOrWhiteSpace(value);
+    private static bool HasText(string value) => !string.IsNullOrWhiteSpace(value);
 }
