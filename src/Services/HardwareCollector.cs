@@ -199,7 +199,7 @@ namespace Fensara.SpecChecker.Services
             return "연결 방식 확인 불가";
         }
 
-        private static HardwareSection SafeSection(string title, System.Func<HardwareSection> collect)
+        private static HardwareSection SafeSection(string title, Func<HardwareSection> collect)
         {
             try
             {
@@ -420,7 +420,7 @@ namespace Fensara.SpecChecker.Services
         /// </summary>
         private static Dictionary<string, PhysicalDiskInfo> ReadPhysicalDiskInfos()
         {
-            var infos = new Dictionary<string, PhysicalDiskInfo>(System.StringComparer.OrdinalIgnoreCase);
+            var infos = new Dictionary<string, PhysicalDiskInfo>(StringComparer.OrdinalIgnoreCase);
 
             try
             {
@@ -459,8 +459,8 @@ namespace Fensara.SpecChecker.Services
 
             foreach (KeyValuePair<string, PhysicalDiskInfo> item in physicalDiskInfos)
             {
-                if (model.IndexOf(item.Key, System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    item.Key.IndexOf(model, System.StringComparison.OrdinalIgnoreCase) >= 0)
+                if (model.IndexOf(item.Key, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    item.Key.IndexOf(model, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return item.Value;
                 }

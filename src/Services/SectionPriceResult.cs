@@ -1,6 +1,3 @@
-using System.Windows;
-using Fensara.SpecChecker.Models;
-
 namespace Fensara.SpecChecker.Services;
 
 /// <summary>
