@@ -219,7 +219,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         await ValueAsync();
     }
 
-    private async void SaveApiKeyButton_Click(object sender, RoutedEventArgs e)
+    private void SaveApiKeyButton_Click(object sender, RoutedEventArgs e)
     {
         if (HasSavedApiKey)
         {
@@ -240,7 +240,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         HasSavedApiKey = true;
         ApiKeyStatusText = BuildApiKeyStatusText();
         StatusText = "API 키를 저장했습니다. 보안을 위해 프로그램 화면에는 다시 표시하지 않습니다.";
-        await Task.CompletedTask;
     }
 
     private string BuildApiKeyStatusText()
